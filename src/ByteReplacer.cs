@@ -238,17 +238,17 @@ namespace BinaryPatcher
 			string tsReplace = Byte2Hex(tEncoding.GetBytes(replace));
 			Result += BinaryDo(ref fs, ref buffer, tsMatched, tsReplace);
 
-			// Three passes run: the text as given, then upper case, then lower case. A search with
-			// no letters, such as "123", matches the same offsets in every pass, so each hit is
-			// counted three times.
+			// Up to three passes run: the text as given, then upper case, then lower case. A case
+			// pass whose search bytes are those of the text as given, such as for "123", is
+			// skipped, so each place is replaced once, with the replacement as given.
 			if(AllCaps)
 			{
 				string tsMatchedUpper = Byte2Hex(tEncoding.GetBytes(search.ToUpper()));
 				string tsReplaceUpper = Byte2Hex(tEncoding.GetBytes(replace.ToUpper()));
 				string tsMatchedLower = Byte2Hex(tEncoding.GetBytes(search.ToLower()));
 				string tsReplaceLower = Byte2Hex(tEncoding.GetBytes(replace.ToLower()));
-				Result += BinaryDo(ref fs, ref buffer, tsMatchedUpper, tsReplaceUpper);
-				Result += BinaryDo(ref fs, ref buffer, tsMatchedLower, tsReplaceLower);
+				if(tsMatchedUpper != tsMatched) Result += BinaryDo(ref fs, ref buffer, tsMatchedUpper, tsReplaceUpper);
+				if(tsMatchedLower != tsMatched) Result += BinaryDo(ref fs, ref buffer, tsMatchedLower, tsReplaceLower);
 			}
 			return Result;
 		}
