@@ -12,7 +12,7 @@ namespace BinaryPatcher
 		[STAThread()]
 		static void Main(string[] args)
 		{
-			if(args.Length < 3)
+			if(args.Length < 3 || (args.Length < 4 && args[0].ToUpper() != "/F"))
 			{
 				Usng();
 				return;
@@ -140,6 +140,7 @@ namespace BinaryPatcher
 						// Tokens are split on single spaces, so search and replace text in a rule
 						// file cannot contain spaces.
 						string [] opt = currentline.Split(' ');
+						if(opt.Length < 3) continue;
 
 						switch(opt[0])
 						{
