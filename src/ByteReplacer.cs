@@ -14,7 +14,7 @@ namespace BinaryPatcher
 		{
 			if(args.Length < 3 || (args.Length < 4 && args[0].ToUpper() != "/F"))
 			{
-				Usng();
+				Usage();
 				return;
 			}
 
@@ -111,7 +111,7 @@ namespace BinaryPatcher
 			}
 		}
 
-		static void Usng()
+		static void Usage()
 		{
 			Console.WriteLine("Using:\r\nsnr.exe /S[C] /U[C] /B filename.ext search replace" + "\r\nsnr.exe /F filename.ext rulefile");
 		}
