@@ -201,23 +201,23 @@ namespace BinaryPatcher
 			return str;
 		}
 
-		static byte[] StringToByte(string data)
+		static byte[] Hex2Byte(string data)
 		{
 			// Each pair of hex digits becomes one byte, and a trailing odd digit is dropped. Any
 			// pair that is not valid hex makes the whole result null.
-			byte[] str = new byte[data.Length / 2];
+			byte[] bytes = new byte[data.Length / 2];
 			try
 			{
 				for(int i = 0; i < data.Length / 2; i++)
 				{
-					str[i] = Byte.Parse(data.Substring(i * 2, 2), NumberStyles.HexNumber);
+					bytes[i] = Byte.Parse(data.Substring(i * 2, 2), NumberStyles.HexNumber);
 				}
 			}
 			catch
 			{
 				return null;
 			}
-			return str;
+			return bytes;
 		}
 		static int StringDo(ref FileStream fs, ref byte[] buffer, string search, string replace, bool SearchUnicode, bool AllCaps)
 		{
@@ -257,8 +257,8 @@ namespace BinaryPatcher
 		{
 			int Result = 0;
 
-			byte[] SearchBytes = StringToByte(search);
-			byte[] ReplaceBytes = StringToByte(replace);
+			byte[] SearchBytes = Hex2Byte(search);
+			byte[] ReplaceBytes = Hex2Byte(replace);
 			
 			// A pattern that is not valid hex is skipped and counts as zero replacements.
 			if(SearchBytes == null || ReplaceBytes == null)
