@@ -32,21 +32,21 @@ namespace BinaryPatcher
 			
 			try
 			{
-				byte[] b;
+				byte[] buffer;
 				using(fs = File.Open(FilePath, FileMode.Open, FileAccess.ReadWrite))
 				{
 					// The whole file is loaded once. Every search runs on this in-memory copy,
 					// while replacements are written only to the stream, so later rules in the
 					// same run still see the original bytes.
-					b = new Byte[fs.Length]; 
-					fs.Read(b, 0, (int)fs.Length);
+					buffer = new Byte[fs.Length]; 
+					fs.Read(buffer, 0, (int)fs.Length);
 
 					switch(Action)
 					{
 						case "/F":
 							if(File.Exists(args[2]))
 							{
-								Result = RuleDo(ref fs, ref b, args[2]);
+								Result = RuleDo(ref fs, ref buffer, args[2]);
 							}
 							break;
 
@@ -54,27 +54,27 @@ namespace BinaryPatcher
 							// Equal text lengths give equal byte lengths under either encoding, so
 							// a replacement always covers exactly the matched bytes.
 							if(args[2].Length != args[3].Length) break;
-							Result = StringDo(ref fs, ref b, args[2], args[3], false, false);
+							Result = StringDo(ref fs, ref buffer, args[2], args[3], false, false);
 							break;
 
 						case "/SC":
 							if(args[2].Length != args[3].Length) break;
-							Result = StringDo(ref fs, ref b, args[2], args[3], false, true);
+							Result = StringDo(ref fs, ref buffer, args[2], args[3], false, true);
 							break;
 
 						case "/U":
 							if(args[2].Length != args[3].Length) break;
-							Result = StringDo(ref fs, ref b, args[2], args[3], true, false);
+							Result = StringDo(ref fs, ref buffer, args[2], args[3], true, false);
 							break;
 
 						case "/UC":
 							if(args[2].Length != args[3].Length) break;
-							Result = StringDo(ref fs, ref b, args[2], args[3], true, true);
+							Result = StringDo(ref fs, ref buffer, args[2], args[3], true, true);
 							break;
 
 						case "/B":
 							if(args[2].Length != args[3].Length) break;
-							Result = BinaryDo(ref fs, ref b, args[2], args[3]);
+							Result = BinaryDo(ref fs, ref buffer, args[2], args[3]);
 							break;
 					}
 				}
